@@ -60,7 +60,7 @@ namespace BelviNo.Integration
         }
 
         /// <summary>Sum of matching items in nearby storages.</summary>
-        public static int CountNearby(string itemName, int quality)
+        public static int CountNearby(string itemName, int quality = -1)
         {
             if (!Active) return 0;
             EnsureFresh();
@@ -76,7 +76,7 @@ namespace BelviNo.Integration
             return Index.Take(itemName, ItemCatalog.PrefabFor(itemName), amount, quality);
         }
 
-        public static int CountInInventory(Inventory inv, string itemName, int quality)
+        public static int CountInInventory(Inventory inv, string itemName, int quality = -1)
         {
             if (inv == null) return 0;
             var items = inv.GetAllItems();
