@@ -123,6 +123,7 @@ internal sealed class World : IDisposable
     {
         foreach (var go in _objects) UnityEngine.Object.Destroy(go);
         ContainerRegistry.Clear();
+        Runtime.Settings = new ModSettings();
         Player.m_localPlayer = null;
         Console.SetOut(_console);
         Directory.Delete(ConfigDir, true);
