@@ -14,7 +14,7 @@ ItemDrop Item(string prefab, string name, ItemType type)
 {
     var go = new GameObject(prefab);
     var drop = go.AddComponent<ItemDrop>();
-    drop.m_itemData.m_shared = new ItemDrop.ItemData.SharedData { m_name = name, m_itemType = type, m_skillType = Skills.SkillType.Clubs };
+    drop.m_itemData.m_shared = new ItemDrop.ItemData.SharedData { m_name = name, m_itemType = type };
     db.m_items.Add(go);
     return drop;
 }
@@ -23,6 +23,7 @@ ItemDrop.ItemData Stack(ItemDrop item, int count) => new() { m_shared = item.m_i
 var wood = Item("Wood", "$item_wood", ItemType.Material);
 var stone = Item("Stone", "$item_stone", ItemType.Material);
 var club = Item("Club", "$item_club", ItemType.OneHandedWeapon);
+club.m_itemData.m_shared.m_skillType = Skills.SkillType.Clubs;
 var recipe = new Recipe { m_item = club, m_resources = new[] { new Piece.Requirement { m_resItem = wood, m_amount = 4 } } };
 db.m_recipes.Add(recipe);
 var wall = new GameObject("stone_wall").AddComponent<Piece>();

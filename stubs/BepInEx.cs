@@ -17,20 +17,19 @@ namespace BepInEx
         {
             this.GUID = GUID;
             this.Name = Name;
-            this.Version = Version;
         }
 
         public string GUID { get; }
         public string Name { get; }
-        public string Version { get; }
     }
 
+    /// <summary>The game process the plug-in is meant for; the stand-in host loads it anyway.</summary>
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public sealed class BepInProcess : Attribute
     {
-        public BepInProcess(string ProcessName) => this.ProcessName = ProcessName;
-
-        public string ProcessName { get; }
+        public BepInProcess(string ProcessName)
+        {
+        }
     }
 
     public static class Paths
@@ -115,9 +114,9 @@ namespace BepInEx.Configuration
             foreach (string raw in File.ReadAllLines(ConfigFilePath))
             {
                 string line = raw.Trim();
+                int eq = line.IndexOf('=');
                 if (line.StartsWith("[") && line.EndsWith("]")) section = line.Substring(1, line.Length - 2).Trim();
-                else if (!line.StartsWith("#") && line.IndexOf('=') > 0)
-                    m_fileValues[(section, line.Substring(0, line.IndexOf('=')).Trim())] = line.Substring(line.IndexOf('=') + 1).Trim();
+                else if (!line.StartsWith("#") && eq > 0) m_fileValues[(section, line.Substring(0, eq).Trim())] = line.Substring(eq + 1).Trim();
             }
         }
     }
@@ -174,13 +173,9 @@ namespace BepInEx.Configuration
 
     public sealed class ConfigDescription
     {
-        public ConfigDescription(string description, AcceptableValueBase? acceptableValues = null)
-        {
-            Description = description;
+        public ConfigDescription(string description, AcceptableValueBase? acceptableValues = null) =>
             AcceptableValues = acceptableValues;
-        }
 
-        public string Description { get; }
         public AcceptableValueBase? AcceptableValues { get; }
     }
 
