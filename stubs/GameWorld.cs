@@ -24,17 +24,14 @@ public class Player : MonoBehaviour
 
     public void Message(MessageHud.MessageType type, string msg) => MessageHud.ShowMessage(type, msg);
 
-    public bool HaveRequirements(Piece piece) =>
-        piece.m_resources.All(r => m_inventory.CountItems(r.m_resItem!.m_itemData.m_shared.m_name) >= r.m_amount);
+    public bool HaveRequirements(Piece piece) => piece.m_resources.All(HaveAmount);
 
     public bool HaveRequirements(Recipe recipe, bool discover, int qualityLevel) =>
         HaveRequirementItems(recipe, discover, qualityLevel);
 
     /// <summary>To discover a recipe it is enough to hold each material; to make it, the amounts count.</summary>
     public bool HaveRequirementItems(Recipe recipe, bool discover, int qualityLevel) =>
-        recipe.m_resources.All(r => discover
-            ? m_inventory.HaveItem(r.m_resItem!.m_itemData.m_shared.m_name)
-            : m_inventory.CountItems(r.m_resItem!.m_itemData.m_shared.m_name) >= r.m_amount);
+        recipe.m_resources.All(r => discover ? m_inventory.HaveItem(NameOf(r)) : HaveAmount(r));
 
     /// <summary>Learns every recipe whose materials the player has found.</summary>
     public void UpdateKnownRecipesList()
@@ -46,7 +43,7 @@ public class Player : MonoBehaviour
     public void ConsumeResources(Piece.Requirement[] requirements, int qualityLevel, int itemQuality = -1)
     {
         foreach (var r in requirements)
-            m_inventory.RemoveItem(r.m_resItem!.m_itemData.m_shared.m_name, r.m_amount, itemQuality);
+            m_inventory.RemoveItem(NameOf(r), r.m_amount, itemQuality);
     }
 
     /// <summary>Places the piece if the player can pay for it.</summary>
@@ -56,6 +53,10 @@ public class Player : MonoBehaviour
         ConsumeResources(piece.m_resources, 0);
         return true;
     }
+
+    private bool HaveAmount(Piece.Requirement r) => m_inventory.CountItems(NameOf(r)) >= r.m_amount;
+
+    private static string NameOf(Piece.Requirement r) => r.m_resItem!.m_itemData.m_shared.m_name;
 }
 
 public class InventoryGui : MonoBehaviour
