@@ -24,7 +24,7 @@ namespace BelviNo.Core
         public IEnumerable<Entry> Unsatisfied()
         {
             // Lazy: entries are filtered only while enumerated, so a Begin during enumeration
-            // changes the result.
+            // makes the enumeration throw.
             foreach (var e in Entries)
                 if (e.Provided < e.Shortfall) yield return e;
         }
